@@ -313,8 +313,8 @@ namespace CybeDex
             // request.
             Thread.Sleep(300);
             
-            CallbackMsg cb2;
-            while (steam_BGetCallback(pipe, out cb2))
+            CallbackMsg storeCallback;
+            while (steam_BGetCallback(pipe, out storeCallback))
             {
                 steam_FreeLastCallback(pipe);
             }
