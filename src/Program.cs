@@ -279,7 +279,7 @@ namespace CybeDex
                 }
 
                 try { if (File.Exists(appIdFile)) File.Delete(appIdFile); } catch { }
-                Console.WriteLine($"{{\"success\":true,\"appId\":{appId},\"status\":{{{string.Join(",", statusList.ToArray())}}},\"unlockTimes\":{{{string.Join(",", unlockTimeList.ToArray())}}}}}");
+                Console.WriteLine($"{{\"success\":true,\"appId\":{appId},\"status\":{{{string.Join(",", statusList)}}},\"unlockTimes\":{{{string.Join(",", unlockTimeList)}}}}}");
                 return 0;
             }
 
